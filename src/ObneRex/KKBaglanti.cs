@@ -107,7 +107,7 @@ namespace ObneRex
                 try
                 {
                     // JSON that is not an object leaves the empty defaults.
-                    varsayilanAyar = KKJson.Parse(ayarlarJson.text) as Dictionary<string, object> ?? varsayilanAyar;
+                    varsayilanAyar = KKJson.Oku(ayarlarJson.text) as Dictionary<string, object> ?? varsayilanAyar;
                 }
                 catch (Exception e)
                 {

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using ObneRex;
-using static Oyun;
+using static Spa.Oyun;
 
 namespace Spa 
 {

@@ -1,4 +1,4 @@
-namespace Spa
+namespace ObneRex
 {
     using System;
     using System.Collections.Generic;
