@@ -77,5 +77,10 @@ namespace ObneRex
         public static float F(object o) { return (float)(double)o; }
         public static List<object> L(object o) { return (List<object>)o; }
         public static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }
+        // Sözlükten güvenli okuma: sözlük yoksa ya da değer başka türdeyse varsayılan döner.
+        public static bool Bool(Dictionary<string, object> d, string k) { return d != null && d.TryGetValue(k, out var v) && v is bool b && b; }
+        public static string Str(Dictionary<string, object> d, string k, string varsayilan) { return d != null && d.TryGetValue(k, out var v) && v is string s ? s : varsayilan; }
+        public static double Sayi(Dictionary<string, object> d, string k, double varsayilan) { return d != null && d.TryGetValue(k, out var v) && v is double x ? x : varsayilan; }
+        public static Dictionary<string, object> Nesne(Dictionary<string, object> d, string k) { return d != null && d.TryGetValue(k, out var v) ? v as Dictionary<string, object> : null; }
     }
 }
