@@ -18,7 +18,8 @@ namespace Ornek
         static Mesh kutu;
         static Material malz;
 
-        public static void Kur()
+        /// <param name="sunucu">Kitin yerel deneme sunucusu (testler kendi sunucularını verir).</param>
+        public static void Kur(string sunucu = "http://localhost:8200")
         {
             kutu = KutuAgi();
             malz = new Material(Shader.Find("Universal Render Pipeline/Lit"));
@@ -79,6 +80,7 @@ namespace Ornek
             var kb = kit.AddComponent<KKBaglanti>();
             kb.oyunId = "spa";
             kb.yerelDeneme = true;
+            kb.yerelSunucu = sunucu;
             kb.ayarlarJson = new TextAsset(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Ayarlar.json")));
             kit.SetActive(true);
         }

@@ -11,32 +11,8 @@ using UnityEngine.UI;
 using Xunit;
 
 // Arayüz: menü, hazırım, olaylar ve kod paneli; yer tutucu sahneyle (ornek/Sahne.cs).
-[Collection("Sahne")]
-public class ArayuzTestleri : IDisposable
+public class ArayuzTestleri : SahneTesti
 {
-    public ArayuzTestleri()
-    {
-        // Her test boş PlayerPrefs ile (kayıtlı kod yok) başlar.
-        Environment.SetEnvironmentVariable("SPA_VERI", Path.Combine(Path.GetTempPath(), "spa_arayuz_" + Guid.NewGuid().ToString("N")));
-        Oynatici.Sifirla();
-    }
-    public void Dispose() => Oynatici.Sifirla();
-
-    static Oyun Baslat()
-    {
-        Ornek.Sahne.Kur();
-        Oynatici.SahneYuklendi();
-        Oynatici.Kare();
-        return Oyun.Ornek;
-    }
-
-    // Ağ yanıtları döngüye gerçek zamanda gelir: her karede biraz beklenir.
-    static bool Bekle(Func<bool> kosul, int kare)
-    {
-        for (int i = 0; i < kare && !kosul(); i++) { Oynatici.Kare(); Thread.Sleep(1); }
-        return kosul();
-    }
-
     static void Tikla(string ad) => GameObject.Find(ad).GetComponent<Button>().onClick.Invoke();
 
     [Fact]
@@ -101,8 +77,9 @@ public class ArayuzTestleri : IDisposable
         const string RET = "Kod geçersiz ya da süresi dolmuş";
         string sorgu = null;
         // Kitin yerel deneme adresinde testin kendi sunucusu: kodu reddeder, demo kodu vermez.
+        string taban = "http://127.0.0.1:" + BosKapi();
         using var h = new HttpListener();
-        h.Prefixes.Add("http://localhost:8200/");
+        h.Prefixes.Add(taban + "/");
         h.Start();
         Task.Run(async () =>
         {
@@ -117,10 +94,13 @@ public class ArayuzTestleri : IDisposable
             }
         });
 
-        Baslat();
+        Baslat(taban);
         Assert.NotNull(GameObject.Find("Kod_Paneli"));   // kayıtlı kod yok: kod istenir
-        Assert.True(Komedon.GirisKapali);
-        GameObject.Find("Kod").GetComponent<InputField>().text = "yanlis 123";
+        var alan = GameObject.Find("Kod").GetComponent<InputField>();
+        alan.ActivateInputField();
+        Oynatici.Kare();
+        Assert.True(Komedon.GirisKapali);   // alan yazı alırken alet girdi almaz
+        alan.text = "yanlis 123";
         Tikla("Dugme_Uygula");
         var neden = GameObject.Find("Neden").GetComponent<Text>();
         Assert.True(Bekle(() => neden.text == RET, 3000));

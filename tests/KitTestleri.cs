@@ -13,15 +13,6 @@ using Xunit;
 // Kitin istemcisi (KKIstemci) ve ayarları (KKAyar); sunucu testin kendisidir, bu makinede.
 public class KitTestleri
 {
-    static int BosKapi()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
-    }
-
     static HttpListener Sunucu(int kapi, Func<HttpListenerContext, Task> isle)
     {
         var h = new HttpListener();
@@ -36,7 +27,7 @@ public class KitTestleri
     [Fact]
     public async Task KodDogrula_RetVeAgHatasi()
     {
-        int kapi = BosKapi();
+        int kapi = SahneTesti.BosKapi();
         string sorgu = null;
         using (Sunucu(kapi, async c =>
         {
@@ -53,7 +44,7 @@ public class KitTestleri
             Assert.Equal("Kod geçersiz", KKJson.Str(s.Ham, "neden", null));
             Assert.Equal("?kod=ABCD&oyun=kosu&surum=1.0&cihaz=cihaz1", sorgu);
         }
-        var yok = await new KKIstemci($"http://127.0.0.1:{BosKapi()}", "kosu", "1.0", "c").KodDogrula("ABCD");
+        var yok = await new KKIstemci($"http://127.0.0.1:{SahneTesti.BosKapi()}", "kosu", "1.0", "c").KodDogrula("ABCD");
         Assert.True(yok.Ag);
         Assert.False(yok.Gecerli);
         Assert.False(string.IsNullOrEmpty(yok.Neden));
@@ -62,7 +53,7 @@ public class KitTestleri
     [Fact]
     public void Soket_MesajlarIsleIleGelir_4001Kapandi()
     {
-        int kapi = BosKapi();
+        int kapi = SahneTesti.BosKapi();
         string ilk = null, yol = null;
         using (Sunucu(kapi, async c =>
         {

@@ -290,9 +290,7 @@ namespace Spa
             kodGiris = g.gameObject.AddComponent<InputField>();
             kodGiris.targetGraphic = zemin;
             kodGiris.textComponent = gy;
-            Dugme(p, "Uygula", orta, new Vector2(-190, -180), new Vector2(340, 120), KodUygula);
-            // Kod girilmezse kit demoyla sürer; panel kapatılabilir.
-            Dugme(p, "Sonra", orta, new Vector2(190, -180), new Vector2(340, 120), () => kodPanel.SetActive(false));
+            Dugme(p, "Uygula", orta, new Vector2(0, -180), new Vector2(340, 120), KodUygula);
             kodPanel.SetActive(false);
         }
 
@@ -363,7 +361,8 @@ namespace Spa
 
         void Update()
         {
-            Komedon.GirisKapali = kodPanel.activeSelf;
+            // Kod alanı yazı alırken tuşlar alete gitmez.
+            Komedon.GirisKapali = kodPanel.activeSelf && kodGiris.isFocused;
             if (oyun.Sayac != sonSayac) { sonSayac = oyun.Sayac; sayac.text = sonSayac.ToString("N0", TR); }
             if (oyun.Win != sonWin) { sonWin = oyun.Win; win.text = "WIN " + sonWin; }
 

@@ -111,6 +111,7 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         internal override Mesh Ag => sharedMesh;
         public void SetBlendShapeWeight(int index, float value) => agirlik[index] = value;
+        public float GetBlendShapeWeight(int index) => agirlik.TryGetValue(index, out var a) ? a : 0;
         // Kemik yok: sonuç, ağırlıklı şekil farklarıyla sharedMesh'tir; useScale false ise dönüşümün ölçeği uygulanır
         // (Unity gibi: konum ve dönüş çıkarılır, ölçek kalır).
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
@@ -151,6 +152,7 @@ namespace UnityEngine
         public Color color { get => d.TryGetValue("_Color", out var c) ? (Color)c : default; set => SetColor("_Color", value); }
         public void SetColor(string name, Color value) => d[name] = value;
         public void SetFloat(string name, float value) => d[name] = value;
+        public float GetFloat(string name) => d.TryGetValue(name, out var f) && f is float x ? x : 0;
         public void SetVector(string name, Vector4 value) => d[name] = value;
         public void SetTexture(string name, Texture value) => d[name] = value;
     }
@@ -194,6 +196,7 @@ namespace UnityEngine
         public static Texture2D blackTexture => siyah ??= new Texture2D(4, 4) { name = "BlackTexture" };
 
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, p, p.Length);
+        public Color32[] GetPixels32() => (Color32[])p.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         // Satır 0 Unity'de alttadır, görüntü dosyalarında üstte.

@@ -5,13 +5,20 @@ namespace UnityEngine
     {
         float[] veri;
         int kanal;
-        internal float length;
+        public float length { get; private set; }
+        public int samples => veri.Length / kanal;
+        public int channels => kanal;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, kanal = channels, length = (float)lengthSamples / frequency, veri = new float[lengthSamples * channels] };
         // Klibin sonunu aşan veri başa sarar.
         public bool SetData(float[] data, int offsetSamples)
         {
             for (int i = 0, k = offsetSamples * kanal; i < data.Length; i++) veri[(k + i) % veri.Length] = data[i];
+            return true;
+        }
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            for (int i = 0, k = offsetSamples * kanal; i < data.Length; i++) data[i] = veri[(k + i) % veri.Length];
             return true;
         }
     }

@@ -114,6 +114,9 @@ namespace UnityEngine.UI
     {
         public string text { get; set; } = "";
         public Text textComponent { get; set; }
+        // Odak: alan seçilince (tıklanınca) yazı alır.
+        public bool isFocused { get; private set; }
+        public void ActivateInputField() => isFocused = true;
     }
 
     public class Slider : Selectable
