@@ -61,7 +61,6 @@ public class ArayuzTestleri : SahneTesti
     public void HediyeOlayiEylemineUlasir()
     {
         var o = Baslat();
-        Arayuz.Ornek.TestHazir();
         int n0 = o.Noktalar.Aktif;
         // Ayarlar.json: Rose → Pit; 2 adet 6 nokta patlatır.
         Arayuz.Ornek.TestOlay(new KKOlay { Tur = "gift", HediyeAd = "Rose", Adet = 2, Kisi = new KKKisi { Id = "defne", Ad = "Defne", Avatar = "" } });

@@ -150,4 +150,19 @@ public class KitTestleri
         Assert.Null(KKAyar.AksiyonBul(a, new KKOlay { Tur = "like" }));
         Assert.Null(KKAyar.AksiyonBul(null, new KKOlay { Tur = "gift", HediyeAd = "Rose" }));
     }
+
+    [Fact]
+    public void KKJson_OkuVeYardimcilar()
+    {
+        var d = KKJson.D(KKJson.Oku(" {'a': [1, -2.5e1, true, false, null, 'x\\'\\u00e7\\n'], 'b': {}, 'l': [], 'b': {'c': 'son'}} artık".Replace('\'', '"')));
+        var a = KKJson.L(d["a"]);
+        Assert.Equal(1f, KKJson.F(a[0]));
+        Assert.Equal(-25f, KKJson.F(a[1]));
+        Assert.Equal(new object[] { true, false, null, "x\"ç\n" }, a.GetRange(2, 4));
+        Assert.Empty(KKJson.L(d["l"]));
+        // Yinelenen anahtarda sonuncu kalır; yanlış türde ya da yoksa varsayılan döner.
+        Assert.Equal("son", KKJson.Str(KKJson.D(d["b"]), "c", null));
+        Assert.Equal("v", KKJson.Str(d, "a", "v"));
+        Assert.False(KKJson.Bool(d, "yok"));
+    }
 }
