@@ -112,6 +112,19 @@ public class CanliTestleri : SahneTesti
     }
 
     [Fact]
+    public void AgHatasindaKayitliKodBeklenirDemoyaGecilmez()
+    {
+        PlayerPrefs.SetString("kk_kod_spa", "ABC");
+        Baslat();   // sunucu yok
+        var kit = KKBaglanti.Ornek;
+        Assert.True(Bekle(() => kit.SonDurum != null, 3000));
+        Assert.Equal("koptu", kit.SonDurum.Durum);
+        Bekle(() => kit.CevrimdisiDemo, 120);
+        Assert.False(kit.CevrimdisiDemo);
+        Assert.Null(GameObject.Find("Kod_Paneli"));
+    }
+
+    [Fact]
     public void OtomatikKosuWinIleBiterGoruntuleriYazar()
     {
         string klasor = Path.Combine(Path.GetTempPath(), "spa_oto_" + Guid.NewGuid().ToString("N"));

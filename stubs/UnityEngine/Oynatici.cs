@@ -1,4 +1,4 @@
-// Unity motorunun stand-in'i: oyuncu döngüsü (ev sahibi API'si, bkz. notes/HOST_API.md), zaman, uygulama, günlük, kayıtlar.
+// Unity motorunun stand-in'i: oyuncu döngüsü (Oynatici: Unity oynatıcısının ev sahibi payı), zaman, uygulama, günlük, kayıtlar.
 using System;
 using System.Collections.Generic;
 using System.IO;
