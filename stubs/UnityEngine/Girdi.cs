@@ -6,13 +6,10 @@ namespace UnityEngine.InputSystem
     public class ButtonControl
     {
         internal static readonly List<ButtonControl> tum = new();
-        bool deger, simdi, once;
+        bool deger;
         public ButtonControl() => tum.Add(this);
         public bool isPressed => deger;
-        public bool wasPressedThisFrame => simdi && !once;
         public void Ayarla(bool basili) => deger = basili;
-        internal void Kare() { once = simdi; simdi = deger; }
-        internal void Sifirla() => deger = simdi = once = false;
     }
     public class KeyControl : ButtonControl { }
 
@@ -59,11 +56,9 @@ namespace UnityEngine.InputSystem
 
     static class Girdi
     {
-        // Kare başında: wasPressedThisFrame bir önceki kareyle karşılaştırır.
-        internal static void Kare() { foreach (var b in ButtonControl.tum) b.Kare(); }
         internal static void Sifirla()
         {
-            foreach (var b in ButtonControl.tum) b.Sifirla();
+            foreach (var b in ButtonControl.tum) b.Ayarla(false);
             Mouse.current.position.Ayarla(Vector2.zero);
         }
     }

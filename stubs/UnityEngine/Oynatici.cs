@@ -37,7 +37,6 @@ namespace UnityEngine
         {
             Bagla();
             Time.Ilerle();
-            InputSystem.Girdi.Kare();
             baglam.Calistir();
             var l = davranislar.ToArray();
             foreach (var b in l) if (b.etkin && !b.basladi) { b.basladi = true; b.Cagir(Behaviour.M.Start); }
@@ -124,8 +123,6 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1;
         public static int captureFramerate { get; set; }
         public static int frameCount { get; private set; }
-        static readonly System.Diagnostics.Stopwatch saat = System.Diagnostics.Stopwatch.StartNew();
-        public static float realtimeSinceStartup => (float)saat.Elapsed.TotalSeconds;
 
         internal static void Ilerle()
         {
