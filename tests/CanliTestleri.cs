@@ -21,7 +21,7 @@ public class CanliTestleri : SahneTesti
     static void Gonder(WebSocket w, string m) => w.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(m.Replace('\'', '"'))),
         WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
-    // Yalnız "ABC" kodunu geçerli sayan sunucu; ilk sokette iki "hazır"dan sonra ayar ve hediye yollar, 4001 ile kapatır.
+    // Her kodu reddeden sunucu (lisans denetimi); sokette iki "hazır"dan sonra ayar ve hediye yollar, 4001 ile kapatır.
     HttpListener Sunucu()
     {
         var h = new HttpListener();
@@ -32,10 +32,9 @@ public class CanliTestleri : SahneTesti
             while (h.IsListening)
             {
                 var c = await h.GetContextAsync();
-                var q = c.Request.QueryString;
                 string yol = c.Request.Url.AbsolutePath, yanit = "{}";
                 byte[] govde = null;
-                if (yol == "/kod") { kodSorusu++; yanit = q["kod"] == "ABC" ? "{'gecerli':true}" : "{'gecerli':false,'neden':'Kodun süresi doldu'}"; }
+                if (yol == "/kod") { kodSorusu++; yanit = "{'gecerli':false,'neden':'Kodun süresi doldu'}"; }
                 else if (yol == "/demo") yanit = "{'kod':null}";
                 else if (yol == "/surum") yanit = "{'ok':true,'surum':'999.0'}";
                 else if (yol == "/resim") { resimSorusu++; govde = new Texture2D(2, 3).EncodeToPNG(); }
@@ -51,7 +50,7 @@ public class CanliTestleri : SahneTesti
     async Task Soket(HttpListenerContext c)
     {
         var w = (await c.AcceptWebSocketAsync(null)).WebSocket;
-        if (++soketSayisi > 1) return;
+        soketSayisi++;
         Gonder(w, "{'tip':'durum','metin':'Yayın yok','ok':false,'durum':'yayinYok'}");
         var t = new byte[256];
         while ((await w.ReceiveAsync(new ArraySegment<byte>(t), CancellationToken.None)).Count > 0 && ++hazirSayisi < 2) { }
@@ -62,25 +61,30 @@ public class CanliTestleri : SahneTesti
     }
 
     [Fact]
-    public void KayitliKodlaCanliOlaylarSunucununAyariylaEylemeGider()
+    public void DenetimArkasindaCanliOlaylarSunucununAyariylaEylemeGider()
     {
         using var h = Sunucu();
-        PlayerPrefs.SetString("kk_kod_spa", "ABC");
-        var o = Baslat(taban);
+        Baslat(taban);
         var kit = KKBaglanti.Ornek;
-        Assert.True(Bekle(() => kit.Kod == "ABC" && soketSayisi == 1, 3000));
-        Assert.False(kit.CevrimdisiDemo);
+        Assert.True(Bekle(() => kit.CevrimdisiDemo, 3000));
+        // Oturum kod denetiminin arkasından başlar.
+        float guc = 0;
+        kit.Olay += e => { if (e.Kisi.Ad == "Ece") guc = KKAyar.Guc(e.Aksiyon); };
+        kit.Istemci.Baglan("DENEME");
         Arayuz.Ornek.TestHazir();
         // Durum şeridi: yayın yokken dokunmak hazır olduğunu yeniden bildirir.
-        Assert.True(Bekle(() => GameObject.Find("Durum_Seridi"), 3000));
         var serit = GameObject.Find("Durum_Seridi");
-        Assert.Equal("Yayın yok", serit.GetComponentInChildren<Text>().text);
+        Assert.True(Bekle(() => serit.GetComponentInChildren<Text>().text == "Yayın yok", 3000));
         serit.GetComponent<Button>().onClick.Invoke();
-        // Rose → Pit (Ayarlar.json), sunucunun gücü 2: 6 nokta.
-        Assert.True(Bekle(() => o.Noktalar.Aktif == Oyun.NOKTA_SAYISI[1] - 6, 6000));
+        // Rose → Pit (Ayarlar.json), gücü sunucudan 2; eylem Ece'nin adıyla.
+        Assert.True(Bekle(() => GameObject.Find("Etiket_Ece"), 6000));
+        Assert.Equal(2f, guc);
         Assert.Equal(2, hazirSayisi);
-        // 4001: kod yeniden doğrulanır, yeniden bağlanılır.
-        Assert.True(Bekle(() => kodSorusu == 2 && soketSayisi == 2, 6000));
+        // 4001: kod yeniden doğrulanır; reddedilince neden kod panelinde, kit yeniden demoda.
+        Assert.True(Bekle(() => kodSorusu == 1 && kit.SonDurum.Metin == "DEMO", 6000));
+        Assert.Equal("Kodun süresi doldu", GameObject.Find("Neden").GetComponent<Text>().text);
+        Assert.True(kit.CevrimdisiDemo);
+        Assert.Equal(1, soketSayisi);
     }
 
     [Fact]
@@ -108,7 +112,22 @@ public class CanliTestleri : SahneTesti
         kit.Avatar(kisi, t => ikinci = t);
         Assert.Same(ilk, ikinci);
         Assert.Equal(1, resimSorusu);
-        Assert.Null(KKBaglanti.UrlParam("oyun"));
+    }
+
+    [Fact]
+    public void UrlParamSayfaAdresindenOkur()
+    {
+        try
+        {
+            Environment.SetEnvironmentVariable("SPA_URL", "http://oyun.yerel/spa/?oyun=spa&ad=Ay%C5%9Fe+Nur&=x&ad=ikinci&bos=");
+            Assert.Equal("Ayşe Nur", KKBaglanti.UrlParam("ad"));   // ilk eşleşen; '+' boşluk, sonra çözülür
+            Assert.Null(KKBaglanti.UrlParam(""));                  // adı boş parametre atlanır
+            Assert.Equal("", KKBaglanti.UrlParam("bos"));
+            Assert.Null(KKBaglanti.UrlParam("yok"));
+            Environment.SetEnvironmentVariable("SPA_URL", null);
+            Assert.Null(KKBaglanti.UrlParam("oyun"));
+        }
+        finally { Environment.SetEnvironmentVariable("SPA_URL", null); }
     }
 
     [Fact]

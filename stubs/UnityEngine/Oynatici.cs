@@ -147,7 +147,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isFocused => true;
         public static bool runInBackground { get; set; }
-        public static string absoluteURL => "";
+        public static string absoluteURL => Environment.GetEnvironmentVariable("SPA_URL") ?? "";   // web derlemesinde sayfanın adresi
         public static string version
         {
             get
