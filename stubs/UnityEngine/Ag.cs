@@ -9,7 +9,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { Success = 1, ConnectionError, ProtocolError, DataProcessingError }
         static readonly HttpClient istemci = new();
         readonly string url;
         internal ImageResult resim;

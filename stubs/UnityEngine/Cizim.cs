@@ -6,18 +6,18 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp = 1 }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { sRGB = 2 }
     public enum WrapMode { Loop = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear }
-    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemSimulationSpace { World = 1 }
 
     // Perspektif; fieldOfView dikey, en-boy oranı Screen'den. focalLength 24 mm yükseklikli sensöre göre.
     public class Camera : Behaviour
@@ -147,7 +147,6 @@ namespace UnityEngine
     {
         internal Dictionary<string, object> d = new();
         public Material(Shader shader) => this.shader = shader;
-        public Material(Material source) { shader = source.shader; name = source.name; d = new(source.d); }
         public Shader shader { get; set; }
         public Color color { get => d.TryGetValue("_Color", out var c) ? (Color)c : default; set => SetColor("_Color", value); }
         public void SetColor(string name, Color value) => d[name] = value;
@@ -268,20 +267,19 @@ namespace UnityEngine
         public bool Play() => clip;
     }
 
-    // Ayarları tutar, Emit'leri sayar; parçacık benzetimi yok.
+    // Ayarları tutar; parçacık benzetimi yok.
     public class ParticleSystem : Component
     {
-        bool loop = true, playOnAwake = true, yayimAcik = true, sekilAcik = true, renkAcik, boyAcik;
+        bool loop = true, playOnAwake = true, sekilAcik = true, renkAcik, boyAcik;
         ParticleSystemSimulationSpace uzay;
         MinMaxGradient ilkRenk = new(Color.white), renk = new(Color.white);
         MinMaxCurve ilkBoyut = 1, yercekimi = 0, omur = 5, hiz = 5, oran = 10, boy = 1;
         int enCok = 1000;
 
-        public int Yayilan { get; private set; }   // ev sahibi: Emit ile yayılan toplam parçacık
         internal override void Eklendi() { if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>(); }
         public void Play() { }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
-        public void Emit(EmitParams emitParams, int count) => Yayilan += count;
+        public void Emit(EmitParams emitParams, int count) { }
 
         public MainModule main => new(this);
         public EmissionModule emission => new(this);
@@ -307,7 +305,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal EmissionModule(ParticleSystem s) => this.s = s;
-            public bool enabled { get => s.yayimAcik; set => s.yayimAcik = value; }
             public MinMaxCurve rateOverTime { get => s.oran; set => s.oran = value; }
         }
         public struct ShapeModule

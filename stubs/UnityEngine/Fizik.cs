@@ -15,7 +15,6 @@ namespace UnityEngine
         public Vector3 normal { get => I.n; set { var i = I; i.n = value; k = i; } }
         public float distance { get => I.d; set { var i = I; i.d = value; k = i; } }
         public Collider collider { get => I.c; internal set { var i = I; i.c = value; k = i; } }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public static class Physics

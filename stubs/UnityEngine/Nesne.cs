@@ -362,12 +362,11 @@ namespace UnityEngine
         internal void Durdur() { foreach (var c in Oynatici.rutinler) if (ReferenceEquals(c.sahip, this)) c.bitti = true; }
     }
 
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal float s; public WaitForSeconds(float seconds) => s = seconds; }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public class AsyncOperation : YieldInstruction { internal volatile bool bitti; public bool isDone => bitti; }
+    public sealed class WaitForSeconds { internal float s; public WaitForSeconds(float seconds) => s = seconds; }
+    public sealed class WaitForEndOfFrame { }
+    public class AsyncOperation { internal volatile bool bitti; public bool isDone => bitti; }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal IEnumerator it;
         internal MonoBehaviour sahip;

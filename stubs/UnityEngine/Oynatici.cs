@@ -138,7 +138,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning = 2, Log, Exception }
 
     public static class Application
     {

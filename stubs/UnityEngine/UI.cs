@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum TextAnchor { MiddleCenter = 4 }
+    public enum FontStyle { Bold = 1 }
 
     public sealed class Canvas : Behaviour
     {
@@ -67,7 +67,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
@@ -80,16 +80,14 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
     }
 
-    public abstract class MaskableGraphic : Graphic { }
+    public class Image : Graphic { }
 
-    public class Image : MaskableGraphic { }
-
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture { get; set; }
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         public virtual string text { get; set; } = "";
         public Font font { get; set; }
