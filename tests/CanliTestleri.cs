@@ -151,6 +151,9 @@ public class CanliTestleri : SahneTesti
         foreach (var a in new[] { typeof(Ornek.Sahne).Assembly.Location, "-otomatik", klasor, "-sure", "5", "-hediyesiz" })
             bilgi.ArgumentList.Add(a);
         bilgi.Environment["SPA_VERI"] = klasor;
+        // Kayıtlı kod, sunucu yok: kit ağ hatasında bekler, demonun rastgele hediyeleri WIN'i geciktirmez.
+        Directory.CreateDirectory(klasor);
+        File.WriteAllText(Path.Combine(klasor, "PlayerPrefs.json"), "{\"string\":{\"kk_kod_spa\":\"ABC\"}}");
         using var p = Process.Start(bilgi);
         string cikti = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(300_000));

@@ -169,6 +169,8 @@ public class OyunTestleri : SahneTesti
         Assert.True(HediyeEylem.Ornek.BuharAktif && HediyeEylem.Ornek.KalkanAktif);
         Assert.Equal(1f, malz.GetFloat("_Buhar"), 3);
         Assert.Equal(1f, malz.GetFloat("_Don"), 3);
+        // Parlaklık pürüzün tersidir: 0.42 parlak deri 0.58 pürüz.
+        Assert.Equal(0.58f, malz.GetFloat("_Puruz"), 3);
         Assert.True(GameObject.Find("Buz_Kalkani"));
         // Buhar süresince noktaları azar azar çıkarır: 50 nokta 13 sn'ye yayılır.
         Assert.InRange(o.Noktalar.Aktif, Oyun.NOKTA_SAYISI[1] - 16, Oyun.NOKTA_SAYISI[1] - 8);

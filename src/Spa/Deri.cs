@@ -75,7 +75,7 @@ namespace Spa
             karisim.SetVector("_Cekirdek", new Vector4(cekirdek.r, cekirdek.g, cekirdek.b, 1));
             karisim.SetFloat("_Buhar", buhar);
             karisim.SetFloat("_Don", don);
-            karisim.SetFloat("_Puruz", parlak);
+            karisim.SetFloat("_Puruz", 1f - parlak);
             Graphics.Blit(ten, taban, karisim);
             // Mips are not generated automatically, so they must be rebuilt after each blit or
             // lower mip levels keep stale pixels.

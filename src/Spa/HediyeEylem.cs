@@ -217,8 +217,10 @@ namespace Spa
                 case "BuyukMaske":
                     maskeSira.Enqueue(() => AltinMaske(Mathf.Min(Mathf.RoundToInt(400 * adet * g), Mathf.RoundToInt(2000 * g)), ad, avatar, false)); break;
                 case "TamBakim":
-                    // The count is not used, because Tam Bakım takes every living point.
-                    maskeSira.Enqueue(() => AltinMaske(99999, ad, avatar, true)); break;
+                    // The count is not used, because Tam Bakım takes every living point. Its steam
+                    // starts when the mask runs, so this gift's sureK is put back then.
+                    float tamK = sureK;
+                    maskeSira.Enqueue(() => { sureK = tamK; return AltinMaske(99999, ad, avatar, true); }); break;
                 case "Buhar":
                     BuharBaslat(adet, ad, avatar);
                     break;
@@ -914,13 +916,13 @@ namespace Spa
                 Sac(parilti, carpma, hn * 0.05f, 0.05f, 12, 0.01f);
                 var geri = hn * 0.6f + kam.right * (0.3f * sag) + Vector3.up * 0.4f;
                 t = 0;
-                var p0 = tr.position;
+                var p0 = tr.position; var s0 = tr.localScale;
                 while (t < 1)
                 {
                     t += Time.deltaTime * hiz / 0.8f;
                     tr.position = p0 + geri * (t * 0.5f) + Vector3.down * (t * t * 0.25f);
                     tr.Rotate(donusEks, 500f * Time.deltaTime, Space.World);
-                    tr.localScale = Vector3.one * (1f - t * t);
+                    tr.localScale = s0 * (1f - t * t);
                     yield return null;
                 }
                 et?.Birak(0.2f);

@@ -197,8 +197,9 @@ namespace Spa
             Gizle(plan);
 
             // Limited to 5 units and layer mask 64 (layer 6 only), ignoring triggers.
+            RaycastHit vuru = default;
             Temas = v && kam && Physics.Raycast(kam.ScreenPointToRay(ekran),
-                out var vuru, 5f, 64, QueryTriggerInteraction.Ignore);
+                out vuru, 5f, 64, QueryTriggerInteraction.Ignore);
 
             // hedef: basılırken yakındaki hedef korunur; boşta — çok yakın bir işaret
             // varsa o, yoksa ekranda imlece yakın olan

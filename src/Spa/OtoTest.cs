@@ -34,7 +34,7 @@ namespace Spa
         {
             Etkin = true;
             klasor = Arg("-otomatik", Path.Combine(Application.persistentDataPath, "otomatik"));
-            float.TryParse(Arg("-sure", "120"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out sure);
+            if (!float.TryParse(Arg("-sure", "120"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out sure)) sure = 120f;
             Directory.CreateDirectory(klasor);
             StartCoroutine(Akis());
         }

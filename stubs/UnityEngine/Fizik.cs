@@ -5,16 +5,14 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
-    // Tek alanı bir başvuru: Unity'deki gibi `cond && Raycast(..., out var h)` sonrası h okunabilir (CS0165 olmaz).
+    // Unity'deki gibi değer alanları: atanmamış bir vuruşun okunması derlenmez (CS0165).
     public struct RaycastHit
     {
-        struct Ic { public Vector3 p, n; public float d; public Collider c; }
-        object k;
-        Ic I => k is Ic i ? i : default;
-        public Vector3 point { get => I.p; set { var i = I; i.p = value; k = i; } }
-        public Vector3 normal { get => I.n; set { var i = I; i.n = value; k = i; } }
-        public float distance { get => I.d; set { var i = I; i.d = value; k = i; } }
-        public Collider collider { get => I.c; internal set { var i = I; i.c = value; k = i; } }
+        Vector3 p, n; float d; Collider c;
+        public Vector3 point { get => p; set => p = value; }
+        public Vector3 normal { get => n; set => n = value; }
+        public float distance { get => d; set => d = value; }
+        public Collider collider { get => c; internal set => c = value; }
     }
 
     public static class Physics
