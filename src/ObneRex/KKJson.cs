@@ -62,7 +62,7 @@ namespace ObneRex
                     i++; char e = s[i];
                     // Reads four hex digits as one UTF-16 unit. Adding 5 moves past 'u' and the
                     // digits.
-                    if (e == 'u') { b.Append((char)int.Parse(s.Substring(i + 1, 4), System.Globalization.NumberStyles.HexNumber)); i += 5; }
+                    if (e == 'u') { b.Append((char)int.Parse(s.Substring(i + 1, 4), NumberStyles.HexNumber)); i += 5; }
                     else { b.Append(e == 'n' ? '\n' : e == 't' ? '\t' : e == 'r' ? '\r' : e == 'f' ? '\f' : e == 'b' ? '\b' : e); i++; }
                 }
                 else { b.Append(s[i]); i++; }

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using ObneRex;
-using static Spa.Oyun;
 
 namespace Spa 
 {
@@ -830,9 +829,8 @@ namespace Spa
             buzGo.transform.localRotation = Quaternion.identity;
             buzGo.transform.localScale = Vector3.one;
             Sesler.Cal(Sesler.Buz(), 0.55f, 1f);
-            var eyT = buzGo.transform;
             kalkanEt?.Birak(0.2f);
-            kalkanEt = Etiket(eyT, ad, avatar, 0f, kalkanBitis - t);
+            kalkanEt = Etiket(buzGo.transform, ad, avatar, 0f, kalkanBitis - t);
             // etiket kabuğun yerine alnın önündeki ayrı bir noktayı izler
             if (kalkanEtiketYer == null)
             {
@@ -932,7 +930,7 @@ namespace Spa
             Sesler.Cal(Sesler.Sap(), 0.7f, Random.Range(0.9f, 1.1f));
             Sac(kirinti, hedef + hn * 0.005f, hn * 0.18f, 0.12f, 14, 0.01f);
             // New points open around the hit, with the count and radius coming from YEMEK.
-            var acilan = nk.Ekle(nokta, hedef, yaricap);
+            nk.Ekle(nokta, hedef, yaricap);
             oyun.UcanYazi("YENİ NOKTA", hedef, true);
             Yuz.Ornek?.Irkil(1.0f);
             Yuz.Ornek?.Gecici("Saskin", 1.1f);
@@ -966,7 +964,6 @@ namespace Spa
                 yield return null;
             }
             Sil(go);
-            _ = acilan;
         }
         IEnumerator SonraCatik(float gecikme)
         {

@@ -278,10 +278,10 @@ namespace Spa
                     if (degdi)
                     {
                         sonPatlama = Time.time;
-                        Spa.Yuz.Ornek?.Irkil(0.35f);
+                        Yuz.Ornek?.Irkil(0.35f);
                         Hedef = null;            // yerine yenisi kendi gelsin
                     }
-                    else Spa.Yuz.Ornek?.Irkil(0.6f);
+                    else Yuz.Ornek?.Irkil(0.6f);
                     gm?.Girdi();
                 }
             }

@@ -135,7 +135,7 @@ public class Oyun : MonoBehaviour
         // If the landmarks are missing, ana stays the scene pose and anaMerkez stays zero, which
         // keeps LateUpdate drift off.
         if (merkez == Vector3.zero || kucuk < 0.05f) return;
-        var gidis = ana.p - merkez; var g = gidis.normalized;
+        var g = (ana.p - merkez).normalized;
         float yar = Mathf.Tan(Kamera.fieldOfView * 0.5f * Mathf.Deg2Rad);
         // Distance at which the face span fills YUZ_EKRAN_ORAN of the vertical view, since the
         // visible height at distance d is 2·d·tan(fov/2). With a 30° field of view and kucuk 0.3,
@@ -144,7 +144,7 @@ public class Oyun : MonoBehaviour
         var p = merkez + g * mesafe;
         // The head's up vector is projected onto the view plane so the camera roll follows the
         // head.
-        var yk = Vector3.ProjectOnPlane(Noktalar.BasYukari, -g); var gy = yk.normalized;
+        var gy = Vector3.ProjectOnPlane(Noktalar.BasYukari, -g).normalized;
         var r = Quaternion.LookRotation(merkez - p, gy);
         // Pitches the camera about its own right axis so that the face centre sits at ODAK_EKRAN_Y
         // of screen height instead of exactly in the middle.

@@ -34,7 +34,7 @@ namespace Spa
         {
             Etkin = true;
             klasor = Arg("-otomatik", Path.Combine(Application.persistentDataPath, "otomatik"));
-            if (!float.TryParse(Arg("-sure", "120"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out sure)) sure = 120f;
+            if (!float.TryParse(Arg("-sure", "120"), NumberStyles.Float, CultureInfo.InvariantCulture, out sure)) sure = 120f;
             Directory.CreateDirectory(klasor);
             StartCoroutine(Akis());
         }
@@ -103,7 +103,7 @@ namespace Spa
         void Log(string s)
         {
             var o = Oyun.Ornek;
-            Debug.Log($"KK otomatik [{Time.time:0.0}] {s} · sayaç {(o ? o.Sayac : -1L)} · nokta {(o && o.Noktalar ? o.Noktalar.Aktif : -1)} · çubukla {patlayan} · WIN {(o ? o.Win : -1)} · fps {Spa.Olcum.SonFps:0.0}");
+            Debug.Log($"KK otomatik [{Time.time:0.0}] {s} · sayaç {(o ? o.Sayac : -1L)} · nokta {(o && o.Noktalar ? o.Noktalar.Aktif : -1)} · çubukla {patlayan} · WIN {(o ? o.Win : -1)} · fps {Olcum.SonFps:0.0}");
         }
 
         static KKOlay Hediye(string ad, string kisi, int adet = 1) => new KKOlay
@@ -125,7 +125,7 @@ namespace Spa
             Log("başladı");
             StartCoroutine(Sik(o));
             StartCoroutine(WinCek(o));
-            if (float.TryParse(Arg("-video", "0"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var vsure) && vsure > 0) StartCoroutine(Video(vsure));
+            if (float.TryParse(Arg("-video", "0"), NumberStyles.Float, CultureInfo.InvariantCulture, out var vsure) && vsure > 0) StartCoroutine(Video(vsure));
 
             // Beğeni/takip: nokta eklenmemeli
             Arayuz.Ornek.TestOlay(new KKOlay { Tur = "chat", Metin = "katıl", Kisi = new KKKisi { Id = "aylin", Ad = "aylin" } });
