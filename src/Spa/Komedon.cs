@@ -203,21 +203,21 @@ namespace Spa
 
             // hedef: basılırken yakındaki hedef korunur; boşta — çok yakın bir işaret
             // varsa o, yoksa ekranda imlece yakın olan
-            Noktalar.Nokta cadde = null;
+            Noktalar.Nokta aday = null;
             if (Temas && hazir)
             {
                 // While pressing, the target is kept within 0.0144, wider than YAKALAMA's 0.009,
                 // so small slips do not drop it.
                 if (Sikiyor && Hedef != null && Hedef.var && (noktalar.Dunya(Hedef) - vuru.point).sqrMagnitude < 0.0144f * 0.0144f)
-                    cadde = Hedef;
-                else cadde = noktalar.EnYakin(vuru.point, YAKALAMA, null);
-                if (cadde == null) cadde = EkrandaYakin(ekran);
+                    aday = Hedef;
+                else aday = noktalar.EnYakin(vuru.point, YAKALAMA, null);
+                if (aday == null) aday = EkrandaYakin(ekran);
             }
-            if (cadde != Hedef)
+            if (aday != Hedef)
             {
                 // Switching targets flattens the old spot and restarts progress.
                 if (Hedef != null) noktalar.Kabart(Hedef, 0);
-                Hedef = cadde; Ilerleme = 0;
+                Hedef = aday; Ilerleme = 0;
             }
 
             // Pozisyon: temas varsa hedef noktanın ya da vurulan yüzeyin hemen üstü,
@@ -254,10 +254,10 @@ namespace Spa
             transform.rotation = Quaternion.Slerp(transform.rotation, aci, k);
 
             // Sıkış: basılı tutuldu, parmak yerini kurdu.
-            var buhar = HediyeEylem.Ornek;
-            bool notVarken = buhar && buhar.BuharAktif;
+            var eylem = HediyeEylem.Ornek;
+            bool buharVarken = eylem && eylem.BuharAktif;
             // While steam is active, 0.45 × 0.6 = 0.27 s.
-            float sure = SIKMA_SURE * (notVarken ? 0.6f : 1);
+            float sure = SIKMA_SURE * (buharVarken ? 0.6f : 1);
             bool yerde = (transform.position - hedef).sqrMagnitude < 0.006f * 0.006f;
             // A press counts only once the finger sits within 0.006 of its pose, and never within
             // 0.12 s of the last pop.
@@ -270,7 +270,7 @@ namespace Spa
                 if (Ilerleme >= 1f)
                 {
                     var h = Hedef;
-                    if (notVarken && h.derin > 1) h.derin = 1;
+                    if (buharVarken && h.derin > 1) h.derin = 1;
                     // degdi true drops the target so another is picked next frame. False keeps it
                     // and restarts from zero with a stronger flinch.
                     bool degdi = noktalar.Sik(h, null, 1f);

@@ -71,10 +71,10 @@ namespace Spa
                     // The bass voice gets 0.55. Upper voices fall off, down to 0.32/1.75 ≈ 0.18
                     // for k = 5.
                     float kat = (ses * blend + ses2 * (1f - blend)) * (k == 0 ? 0.55f : 0.32f / (1 + k * 0.15f));
-                    float var_ = 0.8f + 0.2f * Mathf.Sin(2 * Mathf.PI * (0.07f + k * 0.013f) * t + k);
+                    float salinim = 0.8f + 0.2f * Mathf.Sin(2 * Mathf.PI * (0.07f + k * 0.013f) * t + k);
                     // Even voices lean left and odd voices lean right.
-                    l += kat * var_ * (k % 2 == 0 ? 1f : 0.7f);
-                    r += kat * var_ * (k % 2 == 0 ? 0.7f : 1f);
+                    l += kat * salinim * (k % 2 == 0 ? 1f : 0.7f);
+                    r += kat * salinim * (k % 2 == 0 ? 0.7f : 1f);
                 }
                 float yildiz = 0;
                 foreach (var (yt, yf, yg) in yildizlar)

@@ -17,13 +17,13 @@ namespace Spa
         public static bool Etkin { get; private set; }
         public static bool Istendi => Array.IndexOf(Environment.GetCommandLineArgs(), "-otomatik") >= 0;
 
-        static string Arg(string ad, string vars)
+        static string Arg(string ad, string varsayilan)
         {
             var a = Environment.GetCommandLineArgs();
             var i = Array.IndexOf(a, ad);
             // The value after a flag is used only if it exists and does not start with "-", so
             // "-otomatik -sure 60" uses the default folder.
-            return i >= 0 && i + 1 < a.Length && !a[i + 1].StartsWith("-") ? a[i + 1] : vars;
+            return i >= 0 && i + 1 < a.Length && !a[i + 1].StartsWith("-") ? a[i + 1] : varsayilan;
         }
 
         static bool Var(string ad) => Array.IndexOf(Environment.GetCommandLineArgs(), ad) >= 0;
@@ -231,13 +231,13 @@ namespace Spa
                 bool sik = false;
                 if (hedef != null)
                 {
-                    var guvde = (Vector2)kam.WorldToScreenPoint(nk.Dunya(hedef));
+                    var hedefEkran = (Vector2)kam.WorldToScreenPoint(nk.Dunya(hedef));
                     // The cursor moves 35% of the screen height per second, e.g. 378 px/s at 1080
                     // px.
-                    imlec = Vector2.MoveTowards(imlec, guvde, Screen.height * 0.35f * dt);
+                    imlec = Vector2.MoveTowards(imlec, hedefEkran, Screen.height * 0.35f * dt);
                     // It presses only within 0.4% of the height of the target, about 4.3 px at
                     // 1080.
-                    sik = sikmaAcik && (imlec - guvde).magnitude < Screen.height * 0.004f && !o.YeniTur && !o.PlandaMi;
+                    sik = sikmaAcik && (imlec - hedefEkran).magnitude < Screen.height * 0.004f && !o.YeniTur && !o.PlandaMi;
                 }
                 kc.Sanal(imlec, sik);
                 yield return null;
