@@ -261,7 +261,7 @@ namespace Spa
             bool yerde = (transform.position - hedef).sqrMagnitude < 0.006f * 0.006f;
             // A press counts only once the finger sits within 0.006 of its pose, and never within
             // 0.12 s of the last pop.
-            Sikiyor = Temas & dokunuyor && Hedef != null && hazir && yerde
+            Sikiyor = Temas && dokunuyor && Hedef != null && hazir && yerde
                       && Time.time - sonPatlama > 0.12f;
             if (Sikiyor)
             {

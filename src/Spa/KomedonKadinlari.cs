@@ -58,7 +58,7 @@ public class Oyun : MonoBehaviour
     /// zero.
     /// </summary>
     public long Sayac => Noktalar == null || !Noktalar.Hazir ? MILYON
-        : (long)System.Math.Round(Noktalar.Aktif * 1_000_000.0 / System.Math.Max(1, Noktalar.Baslangic));
+        : (long)System.Math.Round(Noktalar.Aktif * (double)MILYON / System.Math.Max(1, Noktalar.Baslangic));
 
     public event System.Action<string, string, bool> Afis;   // başlık, alt, kutlama?
     public event System.Action<string, Vector3, bool> Ucan;  // metin, nokta, kötü?
@@ -303,9 +303,9 @@ public class Oyun : MonoBehaviour
             bostaSayac = 0;
         }
 
-        // Idle shots need more than YORUNGE_DIKEY (10) seconds without input, then 15 s of
+        // Idle shots need more than 10 seconds without input, then 15 s of
         // accumulated idle time.
-        if (!planda && !alet && Time.time - SonGirdi > YORUNGE_DIKEY)
+        if (!planda && !alet && Time.time - SonGirdi > 10f)
         {
             bostaSayac += Time.deltaTime;
             if (bostaSayac > 15f)
@@ -351,7 +351,7 @@ public class Oyun : MonoBehaviour
 
         float t = Time.time;
         // Slow sway of ±1.6° yaw and ±0.9° pitch, with periods of about 30 s and 48 s.
-        float yav = Mathf.Sin(t * 0.21f) * 1.6f, pav = Mathf.Sin(t * 0.13f + 1.3f) * YORUNGE_SURE;
+        float yav = Mathf.Sin(t * 0.21f) * 1.6f, pav = Mathf.Sin(t * 0.13f + 1.3f) * 0.9f;
         yorYaw   = Mathf.SmoothDamp(yorYaw,   yorHedefYaw   + yav, ref yorYawH,   YORUNGE_SURE, 40f, Time.deltaTime);
         yorPitch = Mathf.SmoothDamp(yorPitch, yorHedefPitch + pav, ref yorPitchH, YORUNGE_SURE, 25f, Time.deltaTime);
         yorYak   = Mathf.SmoothDamp(yorYak,   biriktir, ref yorYakH, YORUNGE_SURE * 1.3f, 1f, Time.deltaTime);
@@ -418,7 +418,7 @@ public static class Sesler
 
     // Komedon çıkarılırken: kısa "pit" tıkırtısı
     public static AudioClip Pit() => Yap("pit", 0.16f, (t, u) =>
-        Gurultu() * Mathf.Exp(-t * 900) * 0.9f + Mathf.Sin(6.2831855f * (1900 - 9000 * t) * t) * Mathf.Exp(-t * 70) * 0.7f
+        Gurultu() * Mathf.Exp(-t * 900) * 0.9f + Mathf.Sin(2 * Mathf.PI * (1900 - 9000 * t) * t) * Mathf.Exp(-t * 70) * 0.7f
         + Mathf.Sin(2 * Mathf.PI * 420 * t) * Mathf.Exp(-t * 45) * 0.5f);
 
     // Komedon eziliyorken (Sık): yükselen uğultu
@@ -426,7 +426,7 @@ public static class Sesler
     {
         float env = Mathf.Sin(Mathf.PI * u);
         float guru = Gurultu();
-        float alcal = Mathf.Sin(6.2831855f * (160 + 120 * u) * t) * 0.35f;
+        float alcal = Mathf.Sin(2 * Mathf.PI * (160 + 120 * u) * t) * 0.35f;
         return ((guru * 0.35f) * (0.5f + 0.5f * Mathf.Sin(t * 260)) + alcal) * env * env;
     });
 
